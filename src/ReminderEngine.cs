@@ -366,7 +366,7 @@ namespace Elneto.WorkflowManager
 						{
 							using (AdiPrivateData privateData = new AdiPrivateData(ds))
 							{
-								success = privateData.Write(UnAckRemindersLabel, list.GetBuffer(), Convert.ToUInt32(list.GetBuffer().Length), 0, true);
+								success = privateData.Write(UnAckRemindersLabel, list.ToArray(), Convert.ToUInt32(list.Length), 0, true);
 
 								if (!success)
 									ManageAndExecute.WriteDebugTextToMlsAndToTrace("WorkflowManager", "SaveUnacknowledgedReminders", "privateData.Write failed.");
@@ -537,7 +537,7 @@ namespace Elneto.WorkflowManager
                         {
                             using (AdiPrivateData privateData = new AdiPrivateData(ds))
                             {
-                                if (!privateData.Write(NextRunTimeLabel, list.GetBuffer(), Convert.ToUInt32(list.GetBuffer().Length), 0, true))
+                                if (!privateData.Write(NextRunTimeLabel, list.ToArray(), Convert.ToUInt32(list.Length), 0, true))
                                     ManageAndExecute.WriteDebugTextToMlsAndToTrace("WorkflowManager", "WriteNextRuntimesToPrivateData", "Failed private data write in WriteNextRunTimesToPrivateData");
                             }
 
