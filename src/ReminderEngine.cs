@@ -29,10 +29,9 @@ namespace Elneto.WorkflowManager
 		private AdiRtRecord.OnRecordFunction _rtRecordDelegate;
 		private static object _lockTriggerWFNotify = new object();
 		/// <summary>
-		/// Static, so all instances share one listener; each call to HookUpDatabaseListeners
-		/// replaces it with its own.
+		/// Each instance's own listener, closed by its Dispose.
 		/// </summary>
-		private static AdiRtRecord _wfNotifyListener;
+		private AdiRtRecord _wfNotifyListener;
 		private object _adiLock = new object();
 		/// <summary>
 		/// Holds every reminder whose timer this instance armed, so that CleanUpTimers can stop
@@ -101,6 +100,7 @@ namespace Elneto.WorkflowManager
                 {
                     if (_workflowComputers != null)
                     {
+                        lock (_adiLock)
                         foreach (ReminderNotification r in _unacknowledgedReminders)
                         {
                             // A reminder is kept only when its workflow lists this machine;
@@ -352,7 +352,8 @@ namespace Elneto.WorkflowManager
 				MemoryStream list = new MemoryStream();
 
 				XmlSerializer serializer = new XmlSerializer(typeof(List<ReminderNotification>));
-				serializer.Serialize(list, _unacknowledgedReminders);
+				lock (_adiLock)
+					serializer.Serialize(list, _unacknowledgedReminders);
 
 				lock (_adiLock)
 				{
@@ -449,7 +450,8 @@ namespace Elneto.WorkflowManager
 											int reoccurrenceMilliseconds = -1;
 
 											// Set up timers for computers that are meant to receive a cyclical broadcast
-											if (wa.ReminderEnabled && wa.ReminderStartTimeMilitary != int.MaxValue)
+											// (an unset start hour or a frequency below one hour arms nothing)
+											if (wa.ReminderEnabled && wa.ReminderStartTimeMilitary != int.MaxValue && wa.ReminderStartTimeMilitary >= 0 && wa.ReminderFrequencyHours > 0)
 											{
                                                 TimeSpan remainingTime = new TimeSpan();
 											    DateTime now = DateTime.Now;
@@ -924,6 +926,8 @@ namespace Elneto.WorkflowManager
                                 bool savedOutUnAckedReminders = false;
 
                                 // Track the fact that we acknowledged the reminder (including any change in message)
+                                // The list is changed under _adiLock, which loading and reading it also take.
+                                lock (_adiLock)
                                 if (reminderNotification.UserAck == (UInt16)1 || reminderNotification.UserAck == (UInt16)2)
                                 {
                                     List<ReminderNotification> unAckedReminders = new List<ReminderNotification>();

@@ -7,7 +7,7 @@ using Elneto.WorkflowManager;
 using Quabetro.INSITE.ClassAdi;
 using Xunit;
 
-// ReminderEngine keeps its notice listener in a static field, so engines are not started in parallel.
+// Tests run one at a time, so their timed waits and the example's faked clock do not slow one another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class ReminderEngineTests
@@ -21,7 +21,8 @@ public class ReminderEngineTests
     public void StartArmsEachEnabledReminderOfEveryWorkflowOnlyWhenBroadcasting()
     {
         PutRoles((Me, Mine), ("RIG-2", Theirs));
-        PutWorkflow(Mine, ("Check mud weight", 0, 24, true), ("Inspect shakers", 0, 12, true), ("Disabled", 0, 1, false));
+        PutWorkflow(Mine, ("Unset frequency", 0, -1, true), ("Unset start", -1, 24, true), ("No frequency", 0, 0, true),
+            ("Check mud weight", 0, 24, true), ("Inspect shakers", 0, 12, true), ("Disabled", 0, 1, false));
         PutWorkflow(Theirs, ("Log gamma", 0, 24, true));
 
         using (var listening = new ReminderEngine(_server, Well, Run, false))
@@ -31,6 +32,7 @@ public class ReminderEngineTests
         Assert.Equal(Tomorrow, engine.GetNextRunTime(Mine, "Check mud weight"));
         Assert.Equal(DateTime.Now.Hour < 12 ? DateTime.Today.AddHours(12) : Tomorrow, engine.GetNextRunTime(Mine, "Inspect shakers"));
         Assert.Equal(DateTime.MinValue, engine.GetNextRunTime(Mine, "Disabled"));
+        Assert.Equal(DateTime.MinValue, engine.GetNextRunTime(Mine, "No frequency"));
         Assert.Equal(Tomorrow, engine.GetNextRunTime(Theirs, "Log gamma"));
     }
 
@@ -159,13 +161,14 @@ public class ReminderEngineTests
     }
 
     [Fact]
-    public void DisposedEngineHearsNoMoreNotices()
+    public void DisposedEngineHearsNoMoreNoticesAndLeavesTheOthersListening()
     {
         PutRoles((Me, Mine));
         var heard = new ConcurrentQueue<ReminderNotification>();
         var heardAfterDispose = new ConcurrentQueue<ReminderNotification>();
+        var disposed = Engine(true, heardAfterDispose);
         using var poster = Engine(false, heard);
-        Engine(true, heardAfterDispose).Dispose();
+        disposed.Dispose();
 
         poster.WriteWfNotify(Notice(Mine, "Check mud weight"), false);
 
