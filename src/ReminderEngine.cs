@@ -352,11 +352,11 @@ namespace Elneto.WorkflowManager
 				MemoryStream list = new MemoryStream();
 
 				XmlSerializer serializer = new XmlSerializer(typeof(List<ReminderNotification>));
-				lock (_adiLock)
-					serializer.Serialize(list, _unacknowledgedReminders);
 
 				lock (_adiLock)
 				{
+					serializer.Serialize(list, _unacknowledgedReminders);
+
 					using (var ds = new AdiDataSet(_adi, ReminderNotification.NotificationRecord, "", AdiDataSet.OpenMode.READ_WRITE_EXISTING_OR_NEW))
 					{
 						ds.Well = _well;
