@@ -740,7 +740,7 @@ namespace Elneto.WorkflowManager
 		public void WriteWfNotify(ReminderNotification notification, bool updateReminderMessage)
 		{
 			if (updateReminderMessage)
-				notification.UserAck = (ushort)65535;
+				notification.UserAck = 65535;
 
 			lock (_writeWfNotifyLock)
 			{
@@ -928,7 +928,7 @@ namespace Elneto.WorkflowManager
                                 // Track the fact that we acknowledged the reminder (including any change in message)
                                 // The list is changed under _adiLock, which loading and reading it also take.
                                 lock (_adiLock)
-                                if (reminderNotification.UserAck == (UInt16)1 || reminderNotification.UserAck == (UInt16)2)
+                                if (reminderNotification.UserAck == 1 || reminderNotification.UserAck == 2)
                                 {
                                     List<ReminderNotification> unAckedReminders = new List<ReminderNotification>();
 
