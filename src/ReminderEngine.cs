@@ -758,8 +758,8 @@ namespace Elneto.WorkflowManager
 			lock (_adiLock)
 			{
 				// RunInfo updates
-				var functionality = new AdiDataSetNotification.NotificationDelegate(RunInfoUpdated);
-				_adi.RegisterDataSetNotificationDelegate(functionality, this);
+				var runInfoUpdatedDelegate = new AdiDataSetNotification.NotificationDelegate(RunInfoUpdated);
+				_adi.RegisterDataSetNotificationDelegate(runInfoUpdatedDelegate, this);
 
 				// Listen for any and all updates to the Role Services Info
 				AdiBasePrimaryKey key = new AdiBasePrimaryKey();
@@ -861,9 +861,9 @@ namespace Elneto.WorkflowManager
 						if (thisRecord.GetValue(computerNameVariableIndex, 0, ref computerNameValue))
 							reminderNotification.ComputerName = computerNameValue;
 
-						int componentGuid = thisRecord.GetVariableIndex("Component GUID");
+						int componentGuidVariableIndex = thisRecord.GetVariableIndex("Component GUID");
 						string componentGuidValue = String.Empty;
-						if (thisRecord.GetValue(componentGuid, 0, ref componentGuidValue))
+						if (thisRecord.GetValue(componentGuidVariableIndex, 0, ref componentGuidValue))
 							reminderNotification.ComponentGuid = componentGuidValue;
 
                         // Only broadcast if this is a reminder that pertains to this computer
@@ -930,15 +930,15 @@ namespace Elneto.WorkflowManager
                                 lock (_adiLock)
                                 if (reminderNotification.UserAck == 1 || reminderNotification.UserAck == 2)
                                 {
-                                    List<ReminderNotification> unAckedReminders = new List<ReminderNotification>();
+                                    List<ReminderNotification> acknowledgedReminders = new List<ReminderNotification>();
 
                                     foreach (ReminderNotification r in _unacknowledgedReminders)
                                     {
                                         if (r.ComponentGuid == reminderNotification.ComponentGuid)
-                                            unAckedReminders.Add(r);
+                                            acknowledgedReminders.Add(r);
                                     }
 
-                                    foreach (ReminderNotification r in unAckedReminders)
+                                    foreach (ReminderNotification r in acknowledgedReminders)
                                     {
                                         _unacknowledgedReminders.Remove(r);
                                         savedOutUnAckedReminders = true;
